@@ -86,12 +86,12 @@ namespace AppServer
         {
             var t = Leer(sql, args, r =>
             {
-                var tabl = new DataTable(tabla);
+                var resultado = new DataTable(tabla);
                 for (int i = 0; i < r.FieldCount; i++)
-                    tabl.Columns.Add(r.GetName(i), r.GetFieldType(i));
-                while ((count < 0 || tabl.Rows.Count < count) && r.Read())
-                    tabl.Rows.Add(Enumerable.Range(0, r.FieldCount).Select(r.GetValue).ToArray());
-                return tabl;
+                    resultado.Columns.Add(r.GetName(i), r.GetFieldType(i));
+                while ((count < 0 || resultado.Rows.Count < count) && r.Read())
+                    resultado.Rows.Add(Enumerable.Range(0, r.FieldCount).Select(r.GetValue).ToArray());
+                return resultado;
             });
             recsOut = t.Rows.Count;
             var w = new StringWriter();

@@ -3,8 +3,11 @@ using System.Data;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.InteropServices;
+using System.ServiceModel;
 using System.Threading;
+using System.Threading.Tasks;
 using AppServerBridge;
 using Xunit;
 
@@ -69,6 +72,16 @@ namespace AppServerBridge.Tests
             return (object[])filas;
         }
 
+        // Gives a call only this long to answer, as on a slow network.
+        static void Plazo(AppServerClient cliente, double segundos)
+        {
+            var canal = (IContextChannel)typeof(AppServerClient).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(cliente);
+            canal.OperationTimeout = TimeSpan.FromSeconds(segundos);
+        }
+
+        // A statement that keeps the stand-in's database busy for a few seconds.
+        const string Lento = "SELECT count(*) FROM (WITH RECURSIVE c(x) AS (SELECT 1 UNION ALL SELECT x + 1 FROM c WHERE x < 8000000) SELECT x FROM c)";
+
         [Fact]
         public void ProgramLogin_ReturnsUserDataOrRefuses()
         {
@@ -122,6 +135,10 @@ namespace AppServerBridge.Tests
             string error;
             Assert.Equal(1, cliente.EjecutarSQL(new object[] { "SELECT FROM" }, out filas, out error));
             Assert.Contains("syntax error", error);
+
+            Plazo(cliente, 0.5);
+            Assert.Throws<COMException>(() => Consulta(cliente, "INSERT INTO RMT SELECT 'LENTO', '01', (" + Lento + ")"));
+            Assert.Equal(new object[] { new object[] { 1L } }, Consulta(cliente, "SELECT count(*) FROM RMT WHERE COD_USUA = 'LENTO'"));
         }
 
         [Fact]
@@ -185,6 +202,19 @@ namespace AppServerBridge.Tests
             Assert.Equal(0, errores);
             var fila = Tabla(cliente.AS_RowRequest("PROGRAMAS", "AU001", 0, ref owner));
             Assert.Equal(@"C:\Kactus\Auditoria.exe", fila.Rows[0]["RUTA"]);
+
+            using var ocupado = servidor.Conectar();
+            var espera = Task.Run(() => Consulta(ocupado, Lento));
+            Thread.Sleep(300);
+            var rmt = new DataTable("RMT");
+            rmt.Columns.Add("COD_USUA");
+            rmt.Rows.Add("APLICADO");
+            xml = new StringWriter();
+            rmt.WriteXml(xml, XmlWriteMode.WriteSchema);
+            Plazo(cliente, 0.5);
+            Assert.Throws<COMException>(() => cliente.AS_ApplyUpdates("RMT", xml.ToString(), -1, out errores, ref owner));
+            espera.Wait();
+            Assert.Equal(new object[] { new object[] { 1L } }, Consulta(cliente, "SELECT count(*) FROM RMT WHERE COD_USUA = 'APLICADO'"));
         }
 
         [Fact]
@@ -213,10 +243,12 @@ namespace AppServerBridge.Tests
             {
                 using var cliente = corto.Conectar("ANA", "ana1");
                 Thread.Sleep(2500);
+                var ex = Assert.Throws<COMException>(() => Consulta(cliente, "SELECT 1"));
+                Assert.EndsWith("por favor ingrese nuevamente", ex.Message);
                 Assert.Equal(new object[] { new object[] { "Ana Pérez" } }, Consulta(cliente, "SELECT NOM_USUA FROM USUARIOS WHERE COD_USUA = ?", "ANA"));
                 Consulta(cliente, "UPDATE USUARIOS SET CLAVE = 'otra' WHERE COD_USUA = ?", "ANA");
                 Thread.Sleep(2500);
-                var ex = Assert.Throws<COMException>(() => Consulta(cliente, "SELECT 1"));
+                ex = Assert.Throws<COMException>(() => Consulta(cliente, "SELECT 1"));
                 Assert.Equal("Usuario o clave no válidos", ex.Message);
             }
         }

@@ -83,15 +83,10 @@ namespace AppServerBridge
                 }
                 return aa1;
             }
-            catch (TimeoutException)
+            catch (TimeoutException ex)
             {
                 InicializaServer();
-                object aa1 = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (aa1 == null)
-                {
-                    return DBNull.Value;
-                }
-                return aa1;
+                throw new COMException(ex.GetType().FullName + Message);
             }
             catch (Exception ex)
             {
@@ -521,15 +516,10 @@ namespace AppServerBridge
                 pDataOUT = arrDataRes;
                 return retorno;
             }
-            catch (TimeoutException )
+            catch (TimeoutException ex)
             {
                 InicializaServer();
-                object[] arrData = (object[])pDataIN;
-                object[] arrDataRes;
-
-                int retorno = com.EjecutarSQL(arrData, out arrDataRes, out pStError);
-                pDataOUT = arrDataRes;
-                return retorno;
+                throw new COMException(ex.GetType().FullName + "  " + Message);
             }
             catch (Exception ex)
             {

@@ -250,6 +250,10 @@ namespace AppServerBridge.Tests
                 Thread.Sleep(2500);
                 ex = Assert.Throws<COMException>(() => Consulta(cliente, "SELECT 1"));
                 Assert.Equal("Usuario o clave no válidos", ex.Message);
+                Thread.Sleep(2500);
+                object datos;
+                string error;
+                Assert.Equal(1, cliente.ProgramLogin(new object[] { "ANA", "otra" }, out datos, out error));
             }
         }
 

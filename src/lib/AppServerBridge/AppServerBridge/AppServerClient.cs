@@ -306,13 +306,13 @@ namespace AppServerBridge
             {
                     p_data_out = 0;
                     p_txtError =err.Message;
-                    return 0;
+                    return 1;
             }
             catch (TimeoutException ex)
             {
                 p_data_out = 0;
                 p_txtError = ex.Message;
-                return 0;
+                return 1;
             }
             catch (Exception ex)
             {

@@ -22,7 +22,7 @@ namespace AppServer
         public static Host Open(string address, int inactivitySeconds)
         {
             var host = new Host(TimeSpan.FromSeconds(inactivitySeconds));
-            host.AddServiceEndpoint(typeof(IAppServerService), new NetTcpBinding(SecurityMode.None), address);
+            host.AddServiceEndpoint(typeof(IAppServerService), new NetTcpBinding(), address);
             host.Open();
             return host;
         }

@@ -9,7 +9,7 @@ namespace KactusDiscovery
 
         public ServiceWrapper(string valueA, string valueB)
         {
-            var binding = new NetTcpBinding(SecurityMode.None);
+            var binding = new NetTcpBinding();
             var address = new EndpointAddress("net.tcp://" + valueA + "/" + valueB);
             Channel = new ChannelFactory<T>(binding, address).CreateChannel();
         }

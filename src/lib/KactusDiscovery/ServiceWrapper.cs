@@ -2,15 +2,15 @@ using System.ServiceModel;
 
 namespace KactusDiscovery
 {
-    // Opens a channel of contract T to the service valueB on the server valueA (host or host:port).
+    // Opens a channel of contract T to the service on the server (host or host:port).
     public class ServiceWrapper<T>
     {
         public T Channel { get; private set; }
 
-        public ServiceWrapper(string valueA, string valueB)
+        public ServiceWrapper(string server, string service)
         {
             var binding = new NetTcpBinding();
-            var address = new EndpointAddress("net.tcp://" + valueA + "/" + valueB);
+            var address = new EndpointAddress("net.tcp://" + server + "/" + service);
             Channel = new ChannelFactory<T>(binding, address).CreateChannel();
         }
     }

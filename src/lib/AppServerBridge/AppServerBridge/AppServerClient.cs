@@ -10,7 +10,7 @@ namespace AppServerBridge
     [ComVisible(true), Guid("9D8A2956-D2B4-4B94-B613-F20D54F1B497")]
     public interface IAppServerClient
     {
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string pStServidor, string pStServicio);
         Int32 ProgramLogin(Object p_data_in, out Object p_data_out, out string p_txtError);
         int Generic(object pDataIN, out object pDataOUT);
         DateTime BuscarFechaServidor();
@@ -30,8 +30,8 @@ namespace AppServerBridge
         object g_data_in;
         object g_data_out;
         string g_Txterror;
-        string g_valueA;
-        string g_valueB;
+        string g_servidor;
+        string g_servicio;
         string Message = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
 
         public AppServerClient() { }
@@ -39,7 +39,7 @@ namespace AppServerBridge
 
         private void InicializaServer()
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_servidor, g_servicio);
             int retur = ProgramLogin(g_data_in, out g_data_out, out g_Txterror);
             if (retur == 1)
             {
@@ -47,11 +47,11 @@ namespace AppServerBridge
             }           
         }
 
-        public void Set_Appserver(string valueA, string valueB) 
+        public void Set_Appserver(string pStServidor, string pStServicio) 
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
-            com = new ServiceWrapper<IAppServerService>(valueA, valueB).Channel;
+            g_servidor = pStServidor;
+            g_servicio = pStServicio;
+            com = new ServiceWrapper<IAppServerService>(pStServidor, pStServicio).Channel;
         }
 
         private void OnChannelFaulted(object sender, EventArgs e)

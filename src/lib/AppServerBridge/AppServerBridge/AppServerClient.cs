@@ -2,7 +2,6 @@ using System;
 using System.Runtime.InteropServices;
 using KactusDiscovery;
 using System.ServiceModel;
-using System.Timers;
 using AppServerBridge.ServiceReference;
 
 namespace AppServerBridge
@@ -40,8 +39,8 @@ namespace AppServerBridge
         private void InicializaServer()
         {
             Set_Appserver(g_servidor, g_servicio);
-            int retur = ProgramLogin(g_data_in, out g_data_out, out g_Txterror);
-            if (retur == 1)
+            int retorno = ProgramLogin(g_data_in, out g_data_out, out g_Txterror);
+            if (retorno == 1)
             {
                 throw new COMException(g_Txterror);
             }           
@@ -62,12 +61,12 @@ namespace AppServerBridge
         {
             try
             {
-                object aa1 = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (aa1 == null)
+                object retorno = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                if (retorno == null)
                 {
                     return DBNull.Value;
                 }
-                return aa1;
+                return retorno;
             }
             catch (FaultException ex)
             {
@@ -76,12 +75,12 @@ namespace AppServerBridge
             catch (CommunicationException)
             {
                 InicializaServer();
-                object aa1 = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (aa1 == null)
+                object retorno = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                if (retorno == null)
                 {
                     return DBNull.Value;
                 }
-                return aa1;
+                return retorno;
             }
             catch (TimeoutException ex)
             {
@@ -115,10 +114,9 @@ namespace AppServerBridge
             }
             try
             {
-                object aa1;
-                aa1 = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref arrpar, ref OwnerData);
+                object retorno = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref arrpar, ref OwnerData);
                 Params = "";
-                return aa1;
+                return retorno;
 
             }
             catch (FaultException ex)
@@ -128,17 +126,16 @@ namespace AppServerBridge
             catch (CommunicationException )
             {
                 InicializaServer();
-                object aa2;
-                aa2 = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref arrpar, ref OwnerData);
+                object retorno = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref arrpar, ref OwnerData);
                 Params = "";
-                return aa2;
+                return retorno;
             }
             catch (TimeoutException )
             {
                 InicializaServer();
-                object aa1 = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref arrpar, ref OwnerData);
+                object retorno = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref arrpar, ref OwnerData);
                 Params = "";
-                return aa1;
+                return retorno;
             }
             catch (Exception ex)
             {
@@ -444,8 +441,7 @@ namespace AppServerBridge
             try
             {
                 object[] arrData = (object[])pDataIN;
-                Int32 retorno = com.GenerarRMT(arrData);
-                return retorno;
+                return com.GenerarRMT(arrData);
             }
             catch (FaultException ex)
             {
